@@ -1,0 +1,24 @@
+using Common.Builders;
+using Common.Builders.CollectionBuilders;
+using Common.Updaters;
+using Common.Updaters.Movies;
+using Unity;
+
+namespace Common.Containers
+{
+    public static class UnityContainerCommon
+    {
+        private static readonly IUnityContainer Container = new UnityContainer()
+            .RegisterType<ISearchedEntityBuilder, SearchedEntityCollectionBuilder>(EntityUpdaterType.DEFAULT.ToString())
+            .RegisterType<IMovieUpdater, MovieUpdater>(EntityUpdaterType.DEFAULT.ToString());
+
+        public static IUnityContainer GetContainer()
+        {
+            return Container;
+        }
+    }
+}
+
+namespace Common.Containers.Extensions
+{
+}

@@ -1,0 +1,9 @@
+namespace Common.Services.Providers
+{
+    public interface IProviderLogger
+    {
+        void Info(string message);
+
+        void Error(string message);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Evrifen.Service.Utilities
+{
+    public static class Utility
+    {
+        public static bool IsNullOrEmpty(string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
+    }
+}
