@@ -9,7 +9,7 @@ namespace Common.Containers
     public static class UnityContainerCommon
     {
         private static readonly IUnityContainer Container = new UnityContainer()
-            .RegisterType<ISearchedEntityBuilder, SearchedEntityCollectionBuilder>(EntityUpdaterType.DEFAULT.ToString())
+            .RegisterType<ISearchedEntityBuilder, SearchedEntityCollectionBuilder>()
             .RegisterType<IMovieUpdater, MovieUpdater>(EntityUpdaterType.DEFAULT.ToString());
 
         public static IUnityContainer GetContainer()
