@@ -1,7 +1,6 @@
 // Stand-in for www.allocine.fr, which can't be reached here: an HTTP server on 127.0.0.1:8080 that the
 // program uses as its proxy (http_proxy=http://127.0.0.1:8080), serving the pages kept in stubs/allocine/
 // for the path and query asked ("/films/?page=2" is the file "films/_page=2", a folder serves its index.html).
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
@@ -18,16 +17,7 @@ namespace StandIns
 
         public void Start()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 8080);
-            listener.Start();
-            Task.Run(async () =>
-            {
-                while (true)
-                {
-                    var client = await listener.AcceptTcpClientAsync();
-                    _ = Task.Run(() => Serve(client));
-                }
-            });
+            Listener.Listen(8080, Serve);
         }
 
         private void Serve(TcpClient client)

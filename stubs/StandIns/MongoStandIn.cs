@@ -2,7 +2,6 @@
 // wire protocol of MongoDB.Driver (the handshake in OP_QUERY, then OP_MSG), keeping documents in memory, one
 // list per database and collection. It answers only the commands and operators that the program's jobs send;
 // any other is answered with an error naming it.
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using MongoDB.Bson;
@@ -22,16 +21,7 @@ namespace StandIns
 
         public void Start()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 27017);
-            listener.Start();
-            Task.Run(async () =>
-            {
-                while (true)
-                {
-                    var client = await listener.AcceptTcpClientAsync();
-                    _ = Task.Run(() => Serve(client));
-                }
-            });
+            Listener.Listen(27017, Serve);
         }
 
         private void Serve(TcpClient client)
