@@ -21,8 +21,10 @@ namespace CineParser.Tests
             Assert.Contains("404 (Not Found)", output.Split('\n').Single((a) => a.Contains("status='ERROR'")));
             Assert.Equal(new[] { "Le Grand Voyage", "La Nuit Blanche", "L'Hiver" }, movies.Select((a) => a.Name));
             Assert.Equal(new DateTime(2025, 3, 12), movies[0].ReleaseDate);
+            Assert.Equal(default, movies[2].ReleaseDate);
             Assert.Equal(new double?[] { 3.8, 2.5, null }, movies.Select((a) => a.SpectatorNote));
             Assert.Equal(new[] { "Marie Durand:Julie", "Luc Martin:Marc" }, movies[0].Actors.Select((a) => $"{a.FullName}:{a.Role}"));
+            Assert.Equal("Hugo Petit", movies[2].Actors.Single().FullName);
             Assert.Equal("Anne Réal", movies[0].Directors.Single().FullName);
             Assert.Equal("Paul Prod", movies[1].Producers.Single().FullName);
             AssertParticipantsArePersons(movies.SelectMany((a) => a.GetAllParticipants()).ToList());

@@ -29,7 +29,7 @@ namespace CineBot.Parser.Builders
 
         protected List<Actor> Actors(HtmlNode page)
         {
-            return PageExtractor.Select(page, "//div[@class='actor']").Select((a) => new Actor
+            return PageExtractor.Select(page, "//div[@class='actor'][a]").Select((a) => new Actor
             {
                 FullName = Text(a, "a"),
                 Link = extractor.GetLink(a.SelectSingleNode("a")),
@@ -52,11 +52,12 @@ namespace CineBot.Parser.Builders
         public Cinema Build(HtmlNode page, string link)
         {
             var note = Text(page, "//span[@class='stareval-note']");
+            var date = Text(page, "//span[@class='date']");
             return new Cinema
             {
                 Link = link,
                 Name = Text(page, "//div[@class='titlebar-title']"),
-                ReleaseDate = DateTime.ParseExact(Text(page, "//span[@class='date']"), "dd/MM/yyyy", CultureInfo.InvariantCulture),
+                ReleaseDate = date == null ? default : DateTime.ParseExact(date, "dd/MM/yyyy", CultureInfo.InvariantCulture),
                 SpectatorNote = note == null ? null : double.Parse(note.Replace(',', '.'), CultureInfo.InvariantCulture),
                 Actors = Actors(page),
                 Directors = Persons(page, "//div[@class='director']/a"),
