@@ -525,11 +525,11 @@ Jarod Joseph,Luisa D'Oliveira,Tasya Teles,Adina Porter,Sachin Sahel,William Mill
                     }
                 }
 
-                foreach (var new_val in allNews)
+                foreach (var newsItem in allNews)
                 {
                     try
                     {
-                        new_val.Persons?.ForEach((localPerson) =>
+                        newsItem.Persons?.ForEach((localPerson) =>
                         {
                             if (localPerson.Link == person.Link)
                             {
