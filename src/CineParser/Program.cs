@@ -410,7 +410,7 @@ Jarod Joseph,Luisa D'Oliveira,Tasya Teles,Adina Porter,Sachin Sahel,William Mill
             }
         }
 
-        private static void AddUseriToActivity()
+        private static void AddUserIdToActivity()
         {
             var users = MongoContext.Instance.UserConversationFactory.GetUsers(0, 1000);
             foreach (var user in users)
